@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+
+
+namespace SybeZo.DeskLink.Connecters
+{
+    class LegacyInventEmrConnectorData
+    {
+        [JsonProperty("id")]
+        public long Id;
+    }
+}

@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+
+
+namespace SybeZo.DeskLink.Connecters
+{
+    class LegacyInventEmrConnectorSettings
+    {
+        [JsonProperty("path")]
+        public string Path;
+    }
+}

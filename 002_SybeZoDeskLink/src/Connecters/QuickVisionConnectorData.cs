@@ -1,0 +1,20 @@
+using Newtonsoft.Json;
+
+
+namespace SybeZo.DeskLink.Connecters
+{
+    class QuickVisionConnectorData
+    {
+        [JsonProperty("id")]
+        public long Id;
+
+        [JsonProperty("national_identity_number")]
+        public string NationalIdentityNumber;
+
+        [JsonProperty("first_name")]
+        public string FirstName;
+
+        [JsonProperty("last_name")]
+        public string LastName;
+    }
+}

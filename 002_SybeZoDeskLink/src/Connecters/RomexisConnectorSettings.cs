@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+using SybeZo.DeskLink.Data;
+
+
+namespace SybeZo.DeskLink.Connecters
+{
+    class RomexisConnectorSettings
+    {
+        [JsonProperty("path")]
+        public string Path;
+
+        [JsonProperty("client_id_accessor")]
+        public ClientIdAccessor ClientIdAccessor;
+    }
+}

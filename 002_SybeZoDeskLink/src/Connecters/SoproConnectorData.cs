@@ -1,0 +1,29 @@
+using SybeZo.DeskLink.Data;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
+
+
+
+
+namespace SybeZo.DeskLink.Connecters
+{
+    /// <summary>
+    /// Patient fields for the command line; JSON keys are snake_case.
+    /// </summary>
+    internal class SoproConnectorData
+    {
+        [JsonProperty("id")]
+        public long Id;
+
+        [JsonProperty("national_identity_number")]
+        public string NationalIdentityNumber;
+
+        [JsonProperty("first_name")]
+        public string FirstName;
+
+        [JsonProperty("last_name")]
+        public string LastName;
+    }
+}

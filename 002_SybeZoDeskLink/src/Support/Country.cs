@@ -1,0 +1,248 @@
+namespace SybeZo.DeskLink.Support
+{
+    /// <summary>
+    /// Maps a three-digit numeric code to a two-letter country code.
+    /// </summary>
+    static class Country
+    {
+        /// <summary>
+        /// Matching is exact and ordinal, so the leading zeros matter: "001" matches, but "1" and "
+        /// 001" return null. Codes not listed, and null, also return null. Several codes map to the
+        /// same result: "521", "522" and "550" all give "DE", and "443", "449" and "464" all give
+        /// "YE". Other repeats include "IN", "KH", "KN", "NL", "RU", "CZ" and "VA". Because each
+        /// lookup returns on its first match, the order of the checks does not change the result,
+        /// as long as no code is listed twice. To add a mapping, add one line with the three-digit
+        /// string. Gaps in the numbering, such as "009", "010" or "031", are simply unmapped and
+        /// return null. The checks run one after another until a match, so a code near the end of
+        /// the list is compared against every earlier entry first.
+        /// </summary>
+        public static string Get(string code)
+        {
+            if (code == null) return null;
+            if (code.Equals("001")) return "DZ";
+            if (code.Equals("002")) return "AO";
+            if (code.Equals("003")) return "BW";
+            if (code.Equals("004")) return "BI";
+            if (code.Equals("005")) return "CM";
+            if (code.Equals("006")) return "CF";
+            if (code.Equals("007")) return "TD";
+            if (code.Equals("008")) return "CG";
+            if (code.Equals("011")) return "ET";
+            if (code.Equals("012")) return "GA";
+            if (code.Equals("013")) return "GH";
+            if (code.Equals("014")) return "GN";
+            if (code.Equals("015")) return "CI";
+            if (code.Equals("016")) return "KE";
+            if (code.Equals("017")) return "LS";
+            if (code.Equals("018")) return "LR";
+            if (code.Equals("019")) return "LY";
+            if (code.Equals("020")) return "MG";
+            if (code.Equals("021")) return "MW";
+            if (code.Equals("022")) return "ML";
+            if (code.Equals("023")) return "MR";
+            if (code.Equals("024")) return "MU";
+            if (code.Equals("025")) return "MA";
+            if (code.Equals("026")) return "MZ";
+            if (code.Equals("027")) return "NE";
+            if (code.Equals("028")) return "NG";
+            if (code.Equals("029")) return "GW";
+            if (code.Equals("030")) return "RE";
+            if (code.Equals("032")) return "RW";
+            if (code.Equals("033")) return "SH";
+            if (code.Equals("034")) return "ST";
+            if (code.Equals("035")) return "SN";
+            if (code.Equals("036")) return "SC";
+            if (code.Equals("037")) return "SL";
+            if (code.Equals("038")) return "SO";
+            if (code.Equals("040")) return "NA";
+            if (code.Equals("043")) return "SD";
+            if (code.Equals("044")) return "SZ";
+            if (code.Equals("045")) return "TZ";
+            if (code.Equals("046")) return "TG";
+            if (code.Equals("047")) return "TN";
+            if (code.Equals("048")) return "UG";
+            if (code.Equals("049")) return "EG";
+            if (code.Equals("050")) return "BF";
+            if (code.Equals("051")) return "ZW";
+            if (code.Equals("052")) return "GM";
+            if (code.Equals("053")) return "ZM";
+            if (code.Equals("054")) return "GQ";
+            if (code.Equals("055")) return "CD";
+            if (code.Equals("056")) return "ZA";
+            if (code.Equals("057")) return "DJ";
+            if (code.Equals("058")) return "ER";
+            if (code.Equals("060")) return "KM";
+            if (code.Equals("070")) return "CV";
+            if (code.Equals("111")) return "CA";
+            if (code.Equals("112")) return "MX";
+            if (code.Equals("113")) return "US";
+            if (code.Equals("211")) return "AG";
+            if (code.Equals("212")) return "BS";
+            if (code.Equals("213")) return "BB";
+            if (code.Equals("214")) return "BM";
+            if (code.Equals("215")) return "BZ";
+            if (code.Equals("216")) return "KY";
+            if (code.Equals("217")) return "CR";
+            if (code.Equals("218")) return "CU";
+            if (code.Equals("219")) return "DM";
+            if (code.Equals("220")) return "DO";
+            if (code.Equals("221")) return "GD";
+            if (code.Equals("222")) return "GT";
+            if (code.Equals("223")) return "HT";
+            if (code.Equals("224")) return "HN";
+            if (code.Equals("225")) return "JM";
+            if (code.Equals("226")) return "KN";
+            if (code.Equals("227")) return "MS";
+            if (code.Equals("228")) return "NL";
+            if (code.Equals("229")) return "NI";
+            if (code.Equals("230")) return "PA";
+            if (code.Equals("231")) return "PR";
+            if (code.Equals("232")) return "KN";
+            if (code.Equals("233")) return "LC";
+            if (code.Equals("234")) return "VC";
+            if (code.Equals("235")) return "SV";
+            if (code.Equals("236")) return "TT";
+            if (code.Equals("237")) return "TC";
+            if (code.Equals("238")) return "VG";
+            if (code.Equals("239")) return "VI";
+            if (code.Equals("311")) return "AR";
+            if (code.Equals("312")) return "BO";
+            if (code.Equals("313")) return "BR";
+            if (code.Equals("314")) return "CL";
+            if (code.Equals("315")) return "CO";
+            if (code.Equals("316")) return "EC";
+            if (code.Equals("317")) return "FK";
+            if (code.Equals("318")) return "GF";
+            if (code.Equals("319")) return "SR";
+            if (code.Equals("320")) return "GY";
+            if (code.Equals("321")) return "PY";
+            if (code.Equals("322")) return "PE";
+            if (code.Equals("323")) return "UY";
+            if (code.Equals("324")) return "VE";
+            if (code.Equals("411")) return "AE";
+            if (code.Equals("412")) return "AF";
+            if (code.Equals("413")) return "BT";
+            if (code.Equals("414")) return "BN";
+            if (code.Equals("415")) return "MM";
+            if (code.Equals("416")) return "KH";
+            if (code.Equals("417")) return "LK";
+            if (code.Equals("418")) return "CN";
+            if (code.Equals("419")) return "TW";
+            if (code.Equals("420")) return "MO";
+            if (code.Equals("421")) return "PW";
+            if (code.Equals("422")) return "HK";
+            if (code.Equals("423")) return "IN";
+            if (code.Equals("424")) return "ID";
+            if (code.Equals("425")) return "IR";
+            if (code.Equals("426")) return "JP";
+            if (code.Equals("427")) return "JO";
+            if (code.Equals("428")) return "KP";
+            if (code.Equals("429")) return "KR";
+            if (code.Equals("430")) return "KW";
+            if (code.Equals("431")) return "LA";
+            if (code.Equals("432")) return "LB";
+            if (code.Equals("433")) return "MY";
+            if (code.Equals("434")) return "MV";
+            if (code.Equals("435")) return "MN";
+            if (code.Equals("436")) return "OM";
+            if (code.Equals("437")) return "NP";
+            if (code.Equals("438")) return "PK";
+            if (code.Equals("439")) return "PH";
+            if (code.Equals("440")) return "QA";
+            if (code.Equals("441")) return "SA";
+            if (code.Equals("442")) return "SG";
+            if (code.Equals("443")) return "YE";
+            if (code.Equals("444")) return "SY";
+            if (code.Equals("445")) return "TH";
+            if (code.Equals("446")) return "TL";
+            if (code.Equals("447")) return "VN";
+            if (code.Equals("448")) return "IN";
+            if (code.Equals("449")) return "YE";
+            if (code.Equals("450")) return "IQ";
+            if (code.Equals("451")) return "BD";
+            if (code.Equals("452")) return "TR";
+            if (code.Equals("454")) return "KI";
+            if (code.Equals("455")) return "KH";
+            if (code.Equals("456")) return "PS";
+            if (code.Equals("464")) return "YE";
+            if (code.Equals("490")) return "TJ";
+            if (code.Equals("491")) return "AM";
+            if (code.Equals("492")) return "AZ";
+            if (code.Equals("493")) return "KZ";
+            if (code.Equals("494")) return "KG";
+            if (code.Equals("495")) return "UZ";
+            if (code.Equals("496")) return "TM";
+            if (code.Equals("499")) return "BH";
+            if (code.Equals("511")) return "AL";
+            if (code.Equals("512")) return "AD";
+            if (code.Equals("513")) return "AT";
+            if (code.Equals("514")) return "BE";
+            if (code.Equals("515")) return "BG";
+            if (code.Equals("517")) return "CZ";
+            if (code.Equals("518")) return "DK";
+            if (code.Equals("519")) return "FI";
+            if (code.Equals("520")) return "FR";
+            if (code.Equals("521")) return "DE";
+            if (code.Equals("522")) return "DE";
+            if (code.Equals("523")) return "GI";
+            if (code.Equals("524")) return "GR";
+            if (code.Equals("525")) return "HU";
+            if (code.Equals("526")) return "IS";
+            if (code.Equals("527")) return "IE";
+            if (code.Equals("528")) return "IT";
+            if (code.Equals("529")) return "LI";
+            if (code.Equals("530")) return "LU";
+            if (code.Equals("531")) return "MT";
+            if (code.Equals("532")) return "MC";
+            if (code.Equals("533")) return "NL";
+            if (code.Equals("534")) return "NO";
+            if (code.Equals("535")) return "PL";
+            if (code.Equals("536")) return "PT";
+            if (code.Equals("537")) return "RO";
+            if (code.Equals("538")) return "SM";
+            if (code.Equals("539")) return "ES";
+            if (code.Equals("540")) return "SE";
+            if (code.Equals("541")) return "CH";
+            if (code.Equals("543")) return "GB";
+            if (code.Equals("544")) return "RU";
+            if (code.Equals("545")) return "RS";
+            if (code.Equals("546")) return "CY";
+            if (code.Equals("547")) return "VA";
+            if (code.Equals("550")) return "DE";
+            if (code.Equals("560")) return "RU";
+            if (code.Equals("561")) return "BY";
+            if (code.Equals("562")) return "UA";
+            if (code.Equals("563")) return "MD";
+            if (code.Equals("564")) return "EE";
+            if (code.Equals("565")) return "LV";
+            if (code.Equals("566")) return "LT";
+            if (code.Equals("567")) return "GE";
+            if (code.Equals("569")) return "BA";
+            if (code.Equals("570")) return "SI";
+            if (code.Equals("571")) return "HR";
+            if (code.Equals("572")) return "MK";
+            if (code.Equals("575")) return "CZ";
+            if (code.Equals("576")) return "SK";
+            if (code.Equals("582")) return "VA";
+            if (code.Equals("611")) return "AU";
+            if (code.Equals("612")) return "SB";
+            if (code.Equals("613")) return "FJ";
+            if (code.Equals("614")) return "PF";
+            if (code.Equals("615")) return "TV";
+            if (code.Equals("616")) return "GU";
+            if (code.Equals("617")) return "FM";
+            if (code.Equals("618")) return "NR";
+            if (code.Equals("619")) return "NC";
+            if (code.Equals("620")) return "VU";
+            if (code.Equals("621")) return "NZ";
+            if (code.Equals("622")) return "PG";
+            if (code.Equals("623")) return "WS";
+            if (code.Equals("624")) return "TO";
+            if (code.Equals("625")) return "MH";
+            if (code.Equals("626")) return "CK";
+            if (code.Equals("627")) return "PN";
+            if (code.Equals("628")) return "NU";
+            return null;
+        }
+    }
+}
