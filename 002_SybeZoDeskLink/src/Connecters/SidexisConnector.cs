@@ -333,7 +333,7 @@ namespace SybeZo.DeskLink.Connecters
 
             return new byte[]
             {
-                (byte)Math.IEEERemainder(length, 256),
+                (byte)(length % 256),
                 (byte)(length / 256)
             };
         }

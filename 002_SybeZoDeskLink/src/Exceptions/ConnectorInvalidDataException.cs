@@ -1,0 +1,11 @@
+using System;
+
+namespace SybeZo.DeskLink.Exceptions
+{
+    class ConnectorInvalidDataException : ConnectorException
+    {
+        public ConnectorInvalidDataException()
+        {
+        }
+    }
+}

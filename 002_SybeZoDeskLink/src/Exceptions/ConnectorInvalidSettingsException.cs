@@ -1,0 +1,11 @@
+using System;
+
+namespace SybeZo.DeskLink.Exceptions
+{
+    class ConnectorInvalidSettingsException : ConnectorException
+    {
+        public ConnectorInvalidSettingsException()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SybeZo.DeskLink.Exceptions
+{
+    class IdCardException : Exception
+    {
+        public IdCardException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

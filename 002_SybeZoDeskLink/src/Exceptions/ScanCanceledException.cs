@@ -1,0 +1,11 @@
+using System;
+
+namespace SybeZo.DeskLink.Exceptions
+{
+    class ScanCanceledException : ScanException
+    {
+        public ScanCanceledException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SybeZo.DeskLink.Exceptions
+{
+    class ScanDeviceException : ScanException
+    {
+        public ScanDeviceException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

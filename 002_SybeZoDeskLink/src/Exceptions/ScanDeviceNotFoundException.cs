@@ -1,0 +1,11 @@
+using System;
+
+namespace SybeZo.DeskLink.Exceptions
+{
+    class ScanDeviceNotFoundException : ScanException
+    {
+        public ScanDeviceNotFoundException(string message) : base(message)
+        {
+        }
+    }
+}
