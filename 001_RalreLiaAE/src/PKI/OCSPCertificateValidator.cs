@@ -24,7 +24,7 @@ namespace RalreLia.AE.PKI
 {
     //This class provide methods to validate a signature using OCSP
 
-    class OCSPCertificateValidator
+    public class OCSPCertificateValidator
    {
 
    public static bool ValidateCertificateOCSP (

@@ -1,0 +1,9 @@
+namespace RalreLia.AE.Exceptions
+{
+	public class CardNotGenuineException : MiddlewareException
+	{
+		public CardNotGenuineException(int code) : base(code)
+		{
+		}
+	}
+}
