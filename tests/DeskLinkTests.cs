@@ -192,7 +192,7 @@ namespace RalreLiaSybeZo.Tests
         {
             SetUpScanners();
             int port = 18000 + Environment.ProcessId % 1000;
-            var listener = UploadServer.Program.Start(port, "uploads");
+            var listener = UploadServer.Program.Start(port);
             var server = new Thread(() =>
             {
                 try

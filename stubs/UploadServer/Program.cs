@@ -15,7 +15,7 @@ namespace UploadServer
     {
         public static void Main(string[] args)
         {
-            var listener = Start(int.Parse(args[0]), args.Length > 1 ? args[1] : "uploads");
+            var listener = Start(int.Parse(args[0]));
             Console.WriteLine("Listening on http://127.0.0.1:" + args[0] + "/");
             while (listener.IsListening)
             {
@@ -23,7 +23,7 @@ namespace UploadServer
             }
         }
 
-        public static HttpListener Start(int port, string folder)
+        public static HttpListener Start(int port)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
