@@ -97,7 +97,7 @@ namespace OcspResponder
 			}
 			X509Extension nonce = request.RequestExtensions?.GetExtension(OcspObjectIdentifiers.PkixOcspNonce);
 			if (nonce != null)
-				generator.SetResponseExtensions(new X509Extensions(new Hashtable { { OcspObjectIdentifiers.PkixOcspNonce, nonce } }));
+				generator.SetResponseExtensions(new X509Extensions((IDictionary)new Hashtable { { OcspObjectIdentifiers.PkixOcspNonce, nonce } }));
 			BasicOcspResp basic = generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", caKeys.Private), new[] { CaCertificate }, DateTime.UtcNow);
 			return new OCSPRespGenerator().Generate(OCSPRespGenerator.Successful, basic).GetEncoded();
 		}
