@@ -92,6 +92,23 @@ namespace RalreLiaSybeZo.Tests
         }
 
         [Fact]
+        public void FingerprintFileParsesToTheCardsTemplatesAndNumbers()
+        {
+            var biometrics = reader.GetBiometricFacade();
+            biometrics.ReadFingerprints();
+            var parser = new FingerprintsParser();
+            parser.parse(biometrics.ReadFingerprintsBinaryData());
+
+            foreach (var (parsed, read) in new[] { (parser.getFirstTemplate(), biometrics.FirstTemplate), (parser.getSecondTemplate(), biometrics.SecondTemplate) })
+            {
+                Assert.Equal(read.FingerIndex, parsed.FingerIndex);
+                Assert.Equal(read.Fingerprint, parsed.Fingerprint);
+            }
+            Assert.Equal("123456789", parser.getCardNumber());
+            Assert.Equal("784198512345671", parser.getNationalId());
+        }
+
+        [Fact]
         public void ContactlessFingerprintsNeedTheCardsAccessData()
         {
             var biometrics = management.Readers[1].GetBiometricFacade();

@@ -64,6 +64,9 @@ namespace RalreLia.AE.Example
 			Console.WriteLine("BITs: finger " + biometrics.FirstBit.FingerIndex + " and " + biometrics.SecondBit.FingerIndex);
 			biometrics.ReadFingerprints();
 			Console.WriteLine("Templates read: finger " + biometrics.FirstTemplate.FingerIndex + " (" + biometrics.FirstTemplate.Fingerprint.Length + " bytes), finger " + biometrics.SecondTemplate.FingerIndex);
+			FingerprintsParser parser = new FingerprintsParser();
+			parser.parse(biometrics.ReadFingerprintsBinaryData());
+			Console.WriteLine("Fingerprint file: finger " + parser.getFirstTemplate().FingerIndex + " and " + parser.getSecondTemplate().FingerIndex + ", card number " + parser.getCardNumber() + ", national ID " + parser.getNationalId());
 			FTP_Template captured = biometrics.ConvertBmpImage(Bmp(biometrics.FirstTemplate.Fingerprint), biometrics.FirstTemplate.FingerIndex, FTP_TemplateType.ISO_19794);
 			Console.WriteLine("Off-card match score: " + biometrics.MatchOffCard(captured));
 			Console.WriteLine("On-card match: " + biometrics.MatchOnCard(biometrics.FirstBit, captured));

@@ -424,13 +424,46 @@ namespace RalreLia.AE
 		}
 
 		/// <summary>
-		/// Each template as: finger index, two length bytes, template bytes.
+		/// The fingerprint file (PRM) in the layout FingerprintsParser reads: 30 { 80 01 01, A0 (42
+		/// bytes: algorithm OID and card serial), A1 { signed data 70 { 66 { 53 card number },
+		/// 65 { 53 national ID }, 7F61 { 02 01 count, 7F60 { 24-byte header with the finger at
+		/// byte 15, 5F2E template } ... } }, 9E HMAC-SHA256 of the signed data } }.
 		/// </summary>
 		public static int ReadFingerprintsBinaryData(uint cardHandle, out byte[] binaryData)
 		{
 			Card card = CardOf(cardHandle);
-			binaryData = card?.Templates.SelectMany(t => new byte[] { (byte)t.FingerIndex, (byte)(t.Fingerprint.Length >> 8), (byte)t.Fingerprint.Length }.Concat(t.Fingerprint)).ToArray();
-			return card == null ? E_INVALID_HANDLE : 0;
+			binaryData = null;
+			if (card == null)
+				return E_INVALID_HANDLE;
+			byte[] group = new byte[] { 0x02, 0x01, (byte)card.Templates.Count };
+			for (int i = 0; i < card.Templates.Count; i++)
+			{
+				byte[] header = { 0xA1, 0x12, 0x80, 0x02, 0x01, 0x01, 0x81, 0x01, 0x08, 0x87, 0x02, 0x01, 0x01, 0x82, 0x01, (byte)card.Templates[i].FingerIndex, 0x88, 0x02, 0x00, 0x07, 0x83, 0x02, 0x00, (byte)(0x91 + i) };
+				group = group.Concat(Tlv(new byte[] { 0x7F, 0x60 }, header.Concat(Tlv(new byte[] { 0x5F, 0x2E }, card.Templates[i].Fingerprint)).ToArray())).ToArray();
+			}
+			byte[] signed = Tlv(new byte[] { 0x70 }, Ascii(0x66, Text(card, "card_number")).Concat(Ascii(0x65, Text(card, "national_id"))).Concat(Tlv(new byte[] { 0x7F, 0x61 }, group)).ToArray());
+			byte[] signer = new byte[] { 0x06, 0x08, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x02, 0x09, 0x04, 0x1E }.Concat(Serial(card).Concat(new byte[30]).Take(30)).ToArray();
+			byte[] content = new byte[] { 0x80, 0x01, 0x01 }.Concat(Tlv(new byte[] { 0xA0 }, signer)).Concat(Tlv(new byte[] { 0xA1 }, signed.Concat(Tlv(new byte[] { 0x9E }, Mac(SecretKey(card), "", 32, signed))).ToArray())).ToArray();
+			binaryData = Tlv(new byte[] { 0x30 }, content);
+			return 0;
+		}
+
+		/// <summary>
+		/// Tag, length as 81 LL or, over 255, 82 HH LL, then the value.
+		/// </summary>
+		private static byte[] Tlv(byte[] tag, byte[] value)
+		{
+			byte[] length = value.Length > 255 ? new byte[] { 0x82, (byte)(value.Length >> 8), (byte)value.Length } : new byte[] { 0x81, (byte)value.Length };
+			return tag.Concat(length).Concat(value).ToArray();
+		}
+
+		/// <summary>
+		/// Tag, short length, then 53 with the short length and the ASCII text.
+		/// </summary>
+		private static byte[] Ascii(byte tag, string text)
+		{
+			byte[] value = Encoding.ASCII.GetBytes(text ?? "");
+			return new byte[] { tag, (byte)(value.Length + 2), 0x53, (byte)value.Length }.Concat(value).ToArray();
 		}
 
 		/// <summary>
