@@ -49,6 +49,9 @@ namespace RalreLiaSybeZo.Tests
             Assert.Equal(CardStatusEnum.CONNECTION_FAILED, management.Readers[2].Status);
             Assert.Null(management.SelectTestIDCardReader());
             Assert.Null(management.SelectSAM());
+            management.CloseContext();
+            management.DiscoverReaders();
+            Assert.Equal(3, management.Readers.Length);
         }
 
         [Fact]
@@ -86,7 +89,8 @@ namespace RalreLiaSybeZo.Tests
             Assert.True(biometrics.MatchOnCard(biometrics.FirstBit, captured));
             Assert.Equal(2, Assert.Throws<OnCardMatchingException>(() => biometrics.MatchOnCard(biometrics.SecondBit, captured)).RemainingTry);
             Assert.Equal(1, Assert.Throws<OnCardMatchingException>(() => biometrics.MatchOnCard(biometrics.SecondBit, captured)).RemainingTry);
-            Assert.Equal(ErrorCodes.E_MOC_APPLICATION_BLOCKED, Assert.Throws<OnCardMatchingException>(() => biometrics.MatchOnCard(biometrics.SecondBit, captured)).RemainingTry);
+            Assert.Throws<MOCApplicationBlockedException>(() => biometrics.MatchOnCard(biometrics.SecondBit, captured));
+            Assert.Throws<MiddlewareException>(() => management.Readers[2].GetBiometricFacade().ReadBiometricInfoTemplates());
             Assert.Throws<ImageConversionException>(() => biometrics.ConvertBmpImage(new byte[] { 1, 2, 3 }, 1, FTP_TemplateType.ISO_19794));
             Assert.Throws<MiddlewareException>(() => new BiometricFacade(reader).MatchOffCard(captured));
         }
@@ -106,6 +110,12 @@ namespace RalreLiaSybeZo.Tests
             }
             Assert.Equal("123456789", parser.getCardNumber());
             Assert.Equal("784198512345671", parser.getNationalId());
+
+            parser = new FingerprintsParser();
+            parser.parse(management.Readers[1].GetBiometricFacade().ReadFingerprintsBinaryData());
+            Assert.Equal(1, parser.getFirstTemplate().FingerIndex);
+            Assert.Null(parser.getSecondTemplate());
+            Assert.Equal(System.Security.Cryptography.HMACSHA256.HashData(SecretKey, parser.getSignedData()), parser.getSignature());
         }
 
         [Fact]
@@ -185,7 +195,7 @@ namespace RalreLiaSybeZo.Tests
             biometrics.ReadFingerprints();
             Assert.True(actions.MatchOnCard(server, biometrics.FirstBit, biometrics.FirstTemplate));
             Assert.Equal(20000, actions.MatchOffCard(server, biometrics.SecondTemplate));
-            Assert.IsType<OnCardMatchingException>(Assert.Throws<MiddlewareException>(() => actions.MatchOnCard(server, biometrics.FirstBit, biometrics.SecondTemplate)).InnerException);
+            Assert.Equal(2, Assert.Throws<OnCardMatchingException>(() => actions.MatchOnCard(server, biometrics.FirstBit, biometrics.SecondTemplate)).RemainingTry);
             Assert.Throws<MiddlewareException>(() => actions.MatchOnCard(new SecureMessagingServer.SecureMessagingServer(new byte[32]), biometrics.FirstBit, biometrics.FirstTemplate));
             var other = new FTP_Template { FingerIndex = 1, Fingerprint = new byte[4] };
             Assert.Equal(ErrorCodes.E_BIOMETRICS_OFFCARD_MATCHING_FAILED_LOW_SCORE, Assert.Throws<MiddlewareException>(() => actions.MatchOffCard(server, other)).Code);

@@ -325,9 +325,7 @@ namespace RalreLia.AE
 			Card card = CardOf(cardHandle);
 			firstBit = card != null && card.Templates.Count > 0 ? new BIT { FingerIndex = card.Templates[0].FingerIndex, ReferenceDataQualifier = 0x91 } : null;
 			secondBit = card != null && card.Templates.Count > 1 ? new BIT { FingerIndex = card.Templates[1].FingerIndex, ReferenceDataQualifier = 0x92 } : null;
-			if (card == null)
-				throw new MiddlewareException(E_INVALID_HANDLE);
-			return 0;
+			return card == null ? E_INVALID_HANDLE : 0;
 		}
 
 		/// <summary>

@@ -65,6 +65,8 @@ namespace RalreLia.AE.Biometrics
             {
                 //call un-managed method that read templates 
                 int result = IDCardWrapper.GetMOCBiometricInformationTemplate(reader.CardHandle, out firstBit, out secondBit);
+                if (result < 0)
+                    throw new MiddlewareException(result);
             }
             catch (MiddlewareException e)
             {
@@ -159,11 +161,15 @@ namespace RalreLia.AE.Biometrics
             {
                 //call un-managed method that read templates 
                 long result = IDCardWrapper.MatchOnCard(reader.CardHandle, bit, template);
-                // Zero means a match. Any other value is raised as OnCardMatchingException and
-                // treated as the remaining number of tries; for example, 2 gives the message
-                // "...is: 2" with code 2. The method therefore never returns false.
+                // Zero means a match. A negative value is an error code, raised as the
+                // MiddlewareException that ErrorCodes maps it to. Any other value is raised as
+                // OnCardMatchingException and treated as the remaining number of tries; for
+                // example, 2 gives the message "...is: 2" with code 2. The method therefore never
+                // returns false.
                 if (result == 0)
                     return true;
+                else if (result < 0)
+                    throw ErrorCodes.GetMiddlewareException((int)result);
                 else
                     throw new OnCardMatchingException ("Oncard matching failed, remaning match try is: " + result, (int)result);    
             }

@@ -144,7 +144,7 @@ namespace RalreLia.AE.Biometrics
                         };
                     }
 
-                    int dataEnd = fingerprint_data_index_2 + fingerprint_length_2;
+                    int dataEnd = results[countIndex] > 1 ? fingerprint_data_index_2 + fingerprint_length_2 : fingerprint_data_index_1 + fingerprint_length_1;
                     int signatureIndex = dataEnd + 2;
                     int signatureLength = 0;
                     if (results[signatureIndex - 2] == 158)

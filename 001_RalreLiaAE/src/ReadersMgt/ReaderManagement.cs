@@ -62,13 +62,13 @@ namespace RalreLia.AE.ReadersMgt
 
         public PCSCReader SelectReaderByATR(byte[] ATR)
         {
-            if (ATR == null)
+            if (ATR == null || readers == null)
             {
                 return null;
             }
             for (int i = 0; i < readers.Length; i++)
             {
-                if (readers[i].ATR != null && Encoding.UTF8.GetString(readers[i].ATR).Equals(Encoding.UTF8.GetString(ATR)))
+                if (readers[i].ATR != null && readers[i].ATR.AsSpan().SequenceEqual(ATR))
                 {
                     return readers[i];
                 }
@@ -79,7 +79,7 @@ namespace RalreLia.AE.ReadersMgt
 
         public PCSCReader SelectReaderByName(String readerName)
         {
-            if (readerName == null)
+            if (readerName == null || readers == null)
             {
                 return null;
             }
@@ -144,6 +144,10 @@ namespace RalreLia.AE.ReadersMgt
 
         public PCSCReader SelectSAM()
         {
+            if (readers == null)
+            {
+                return null;
+            }
             for (int i = 0; i < readers.Length; i++)
             {
                 if (CardTypeEnum.IsSAGEM_SAM_Card(readers[i].Type))
@@ -202,6 +206,7 @@ namespace RalreLia.AE.ReadersMgt
                 {
                     throw new MiddlewareException("Disconnection failed.");
                 }
+                context = 0;
             }
             catch (MiddlewareException mex)
             {

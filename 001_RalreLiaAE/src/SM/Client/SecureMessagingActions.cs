@@ -183,6 +183,10 @@ namespace RalreLia.AE.SM.Client
                 byte[] challenge;
 
                 int ret = IDCardWrapper.MOC_GetChallenge(reader.CardHandle, out challenge);
+                if (challenge == null)
+                {
+                    throw new MiddlewareException(ret);
+                }
 
                 byte[] smCryptogram = SMM.MocMutualAuthentication(serial, challenge, mocSerial);
                 if (smCryptogram == null)
@@ -228,6 +232,14 @@ namespace RalreLia.AE.SM.Client
                     throw new MiddlewareException(ret);
                 }
 
+            }
+            catch (OnCardMatchingException ocmex)
+            {
+                throw ocmex;
+            }
+            catch (MiddlewareException mex)
+            {
+                throw mex;
             }
             catch (Exception e)
             {
