@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -23,6 +24,7 @@ namespace RalreLiaSybeZo.Tests
     {
         readonly string folder = Directory.CreateTempSubdirectory("desklink").FullName;
         readonly string previousFolder = Environment.CurrentDirectory;
+        readonly CultureInfo previousCulture = CultureInfo.CurrentCulture;
 
         public DeskLinkTests()
         {
@@ -32,6 +34,7 @@ namespace RalreLiaSybeZo.Tests
         public void Dispose()
         {
             Environment.CurrentDirectory = previousFolder;
+            CultureInfo.CurrentCulture = previousCulture;
             foreach (var name in new[] { "BH_SMARTCARD_FILE", "TWAIN_SOURCES_DIR", "USER32_WINDOWS_DIR" })
             {
                 Environment.SetEnvironmentVariable(name, null);
@@ -265,21 +268,23 @@ namespace RalreLiaSybeZo.Tests
         const string Tool = "\"path\":\"C:\\\\Apps\\\\tool.exe\"";
 
         [Theory]
-        [InlineData("clini_view", "")]
+        [InlineData("clini_view", "", "01/31/1985")]
         [InlineData("dbs_win", "dbswin.dat")]
         [InlineData("easy_notes_pro", "notes.dat")]
-        [InlineData("ez_dent_i", "")]
+        [InlineData("ez_dent_i", "", "31/01/1985")]
         [InlineData("legacy_invent_emr", "")]
         [InlineData("legacy_kodak", "data")]
         [InlineData("legacy_vix_win", "data")]
-        [InlineData("patient_gallery", "")]
+        [InlineData("patient_gallery", "", "01/31/1985")]
         [InlineData("quick_vision", "")]
-        [InlineData("romexis", "")]
+        [InlineData("romexis", "", "31/01/1985")]
         [InlineData("sidexis", "")]
         [InlineData("sopro", "")]
         [InlineData("vix_win", "data")]
-        public void AppConnectStartsEveryApplication(string app, string dataPath)
+        public void AppConnectStartsEveryApplication(string app, string dataPath, string birthDate = null)
         {
+            // A culture whose date separator is a dot, which the slashed dates must not take.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             WriteTool();
             File.WriteAllText("notes.dat", "");
             Directory.CreateDirectory("data");
@@ -297,6 +302,8 @@ namespace RalreLiaSybeZo.Tests
             else
             {
                 WaitForLaunch();
+                Thread.Sleep(100);
+                Assert.Contains(birthDate ?? "", File.ReadAllText(app == "ez_dent_i" ? "linkage.xml" : "launched.txt"));
             }
         }
 
@@ -316,14 +323,17 @@ namespace RalreLiaSybeZo.Tests
         static extern int setenv(string name, string value, int overwrite);
 
         [Fact]
-        public void QuickVisionHandsThePatientToItsWindow()
+        public void QuickVisionHandsThePatientToTheWindowItOpens()
         {
-            WriteTool();
             OpenQuickVisionWindow();
+            var window = Path.Combine(Path.GetTempPath(), "desklink-windows", "MjLinkWndClass");
+            File.Delete(window);
+            File.WriteAllText("C:\\Apps\\tool.exe", "#!/bin/sh\nsleep 1\n: > '" + window + "'\n");
+            File.SetUnixFileMode("C:\\Apps\\tool.exe", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             Assert.True((bool)Run(AppConnect("quick_vision", "{" + Tool + "}"))["success"]);
 
-            Assert.Equal("/P:42,Ahmed,Ali", File.ReadAllText(Path.Combine(Path.GetTempPath(), "desklink-windows", "MjLinkWndClass")));
+            Assert.Equal("/P:42,Ahmed,Ali", File.ReadAllText(window));
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace SybeZo.DeskLink.Connecters
             arguments.Append(';');
             if (clientData.BirthDate != null)
             {
-                arguments.Append(DateTime.Parse(clientData.BirthDate).ToString("MM/dd/yyyy"));
+                arguments.Append(DateTime.Parse(clientData.BirthDate).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture));
             }
             Process.Start(executablePath, arguments.ToString());
         }

@@ -72,7 +72,7 @@ namespace SybeZo.DeskLink.Connecters
                 writer.WriteAttributeString("ChartNumber", idValue);
                 if (data.BirthDate != null)
                 {
-                    writer.WriteElementString("Birthday", DateTime.Parse(data.BirthDate).ToString("dd/MM/yyyy"));
+                    writer.WriteElementString("Birthday", DateTime.Parse(data.BirthDate).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else
                 {

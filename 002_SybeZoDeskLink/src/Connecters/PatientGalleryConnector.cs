@@ -49,7 +49,7 @@ namespace SybeZo.DeskLink.Connecters
             argumentBuilder.Append(FormatInput(patientGalleryConnectorData.ExternalReference1, 15));
             argumentBuilder.Append(";");
             if (patientGalleryConnectorData.BirthDate != null) {
-                argumentBuilder.Append(DateTime.Parse(patientGalleryConnectorData.BirthDate).ToString("MM/dd/yyyy"));
+                argumentBuilder.Append(DateTime.Parse(patientGalleryConnectorData.BirthDate).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture));
             }
             argumentBuilder.Append(";");
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -40,8 +41,13 @@ namespace SybeZo.DeskLink.Connecters
 
             Process.Start(executablePath);
 
-            if(!Window.WindowExists(windowHandle)) {
+            // A program that was not yet running opens its window some time after the start, so
+            // the window is looked for again, every half second for up to ten seconds.
+            for(int tries = 0; tries < 20 && !Window.WindowExists(windowHandle); tries++) {
                 windowHandle = Window.GetWindowHandle("MjLinkWndClass", null);
+                if(!Window.WindowExists(windowHandle)) {
+                    Thread.Sleep(500);
+                }
             }
 
             if(!Window.WindowExists(windowHandle)) {

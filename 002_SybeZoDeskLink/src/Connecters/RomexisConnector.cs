@@ -43,7 +43,7 @@ namespace SybeZo.DeskLink.Connecters
             argumentBuilder.Append("\"" + FormatInput(romexisConnectorData.LastName) + "\" ");
             argumentBuilder.Append("\"" + FormatInput(romexisConnectorData.FirstName) + "\" ");
             if (romexisConnectorData.BirthDate != null) {
-                argumentBuilder.Append("\"" + DateTime.Parse(romexisConnectorData.BirthDate).ToString("dd/MM/yyyy") + "\"");
+                argumentBuilder.Append("\"" + DateTime.Parse(romexisConnectorData.BirthDate).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) + "\"");
             }
 
             Process.Start(executablePath, argumentBuilder.ToString());

@@ -231,7 +231,7 @@ namespace SybeZo.DeskLink.Data
                 }
                 else
                 {
-                    Country = string.IsNullOrEmpty(smartcardData.NationalityCode) ? null : country;
+                    Country = string.IsNullOrEmpty(country) ? null : country;
                 }
             }
         }
