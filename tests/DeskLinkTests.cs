@@ -249,9 +249,9 @@ namespace RalreLiaSybeZo.Tests
         static string AppConnect(string app, string settings, string data = Patient) =>
             "{\"command\":\"app_connect\",\"data\":{\"app\":\"" + app + "\",\"settings\":" + settings + ",\"data\":" + data + "}}";
 
-        static void WriteTool()
+        static void WriteTool(string script = "#!/bin/sh\necho \"$@\" > launched.txt\n")
         {
-            File.WriteAllText("C:\\Apps\\tool.exe", "#!/bin/sh\necho \"$@\" > launched.txt\n");
+            File.WriteAllText("C:\\Apps\\tool.exe", script);
             File.SetUnixFileMode("C:\\Apps\\tool.exe", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
@@ -328,8 +328,7 @@ namespace RalreLiaSybeZo.Tests
             OpenQuickVisionWindow();
             var window = Path.Combine(Path.GetTempPath(), "desklink-windows", "MjLinkWndClass");
             File.Delete(window);
-            File.WriteAllText("C:\\Apps\\tool.exe", "#!/bin/sh\nsleep 1\n: > '" + window + "'\n");
-            File.SetUnixFileMode("C:\\Apps\\tool.exe", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            WriteTool("#!/bin/sh\nsleep 1\n: > '" + window + "'\n");
 
             Assert.True((bool)Run(AppConnect("quick_vision", "{" + Tool + "}"))["success"]);
 

@@ -44,10 +44,10 @@ namespace SybeZo.DeskLink.Connecters
             // A program that was not yet running opens its window some time after the start, so
             // the window is looked for again, every half second for up to ten seconds.
             for(int tries = 0; tries < 20 && !Window.WindowExists(windowHandle); tries++) {
-                windowHandle = Window.GetWindowHandle("MjLinkWndClass", null);
-                if(!Window.WindowExists(windowHandle)) {
+                if(tries > 0) {
                     Thread.Sleep(500);
                 }
+                windowHandle = Window.GetWindowHandle("MjLinkWndClass", null);
             }
 
             if(!Window.WindowExists(windowHandle)) {
