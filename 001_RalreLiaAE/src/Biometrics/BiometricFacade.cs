@@ -217,8 +217,7 @@ namespace RalreLia.AE.Biometrics
             try
             {
                 //call un-managed method that read templates 
-                int result = IDCardWrapper.Match(template1, template2);
-                return result;
+                return IDCardWrapper.Match(template1, template2);
             }
             catch (OffCardMatchingException e)
             {

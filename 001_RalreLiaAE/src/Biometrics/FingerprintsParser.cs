@@ -15,7 +15,7 @@ namespace RalreLia.AE.Biometrics
         {
             int countIndex = 95;
             int firstHeaderIndex = 96;
-            int fingerprint_block_index_1 = 0;
+            int firstBlockLength = 0;
             int secondHeaderIndex = 4;
             int lengthIndex1 = 7;
             int lengthIndex2 = 52;
@@ -80,25 +80,25 @@ namespace RalreLia.AE.Biometrics
                 {
                     if (results[firstBlockLengthIndex] == 130)
                     {
-                        fingerprint_block_index_1 = (int)results[firstBlockLengthIndex + 1] * 16 * 16 + results[firstBlockLengthIndex + 2];
+                        firstBlockLength = results[firstBlockLengthIndex + 1] * 16 * 16 + results[firstBlockLengthIndex + 2];
                         firstHeaderIndex += 5;
                     }
                     else if (results[firstBlockLengthIndex] == 129)
                     {
-                        fingerprint_block_index_1 = results[firstBlockLengthIndex + 1];
+                        firstBlockLength = results[firstBlockLengthIndex + 1];
                         firstHeaderIndex += 4;
                     }
 
                     fingerprint_index_1 = results[firstHeaderIndex + 15];
                     fingerprint_data_index_1 = firstHeaderIndex + 28;
                     fingerprint_length_1 = 0;
-                    if ((int)results[fingerprint_data_index_1 - 2] == 130)
+                    if (results[fingerprint_data_index_1 - 2] == 130)
                     {
-                        fingerprint_length_1 = (int)results[fingerprint_data_index_1 - 1] * 16 * 16 + results[fingerprint_data_index_1];
+                        fingerprint_length_1 = results[fingerprint_data_index_1 - 1] * 16 * 16 + results[fingerprint_data_index_1];
                         ++fingerprint_data_index_1;
                     }
-                    else if ((int)results[fingerprint_data_index_1 - 2] == 129)
-                        fingerprint_length_1 = (int)results[fingerprint_data_index_1 - 1];
+                    else if (results[fingerprint_data_index_1 - 2] == 129)
+                        fingerprint_length_1 = results[fingerprint_data_index_1 - 1];
                     byte[] destinationArray = new byte[fingerprint_length_1];
                     Array.Copy(results, fingerprint_data_index_1, destinationArray, 0, fingerprint_length_1);
                     this.firstTemplate = new FTP_Template()
@@ -109,11 +109,11 @@ namespace RalreLia.AE.Biometrics
                     };
                 }
 
-                if (secondHeaderIndex + fingerprint_block_index_1 + 28 < results.Length)
+                if (secondHeaderIndex + firstBlockLength + 28 < results.Length)
                 {
                     if (results[countIndex] > 1)
                     {
-                        secondBlockLengthIndex = firstHeaderIndex + fingerprint_block_index_1 + 2;
+                        secondBlockLengthIndex = firstHeaderIndex + firstBlockLength + 2;
                         secondHeaderIndex = secondBlockLengthIndex - 2;
                         if (results[secondBlockLengthIndex] == 130)
                         {
@@ -127,13 +127,13 @@ namespace RalreLia.AE.Biometrics
                         fingerprint_index_2 = results[secondHeaderIndex + 15];
                         fingerprint_data_index_2 = secondHeaderIndex + 28;
                         fingerprint_length_2 = 0;
-                        if ((int)results[fingerprint_data_index_2 - 2] == 130)
+                        if (results[fingerprint_data_index_2 - 2] == 130)
                         {
-                            fingerprint_length_2 = (int)results[fingerprint_data_index_2 - 1] * 16 * 16 + results[fingerprint_data_index_2];
+                            fingerprint_length_2 = results[fingerprint_data_index_2 - 1] * 16 * 16 + results[fingerprint_data_index_2];
                             ++fingerprint_data_index_2;
                         }
-                        else if ((int)results[fingerprint_data_index_2 - 2] == 129)
-                            fingerprint_length_2 = (int)results[fingerprint_data_index_2 - 1];
+                        else if (results[fingerprint_data_index_2 - 2] == 129)
+                            fingerprint_length_2 = results[fingerprint_data_index_2 - 1];
                         byte[] destinationArray = new byte[fingerprint_length_2];
                         Array.Copy(results, fingerprint_data_index_2, destinationArray, 0, fingerprint_length_2);
                         this.secondTemplate = new FTP_Template()
@@ -152,11 +152,11 @@ namespace RalreLia.AE.Biometrics
                         ++signatureIndex;
                         if (results[signatureIndex - 2] == 130)
                         {
-                            signatureLength = (int)results[signatureIndex - 1] * 16 * 16 + results[signatureIndex];
+                            signatureLength = results[signatureIndex - 1] * 16 * 16 + results[signatureIndex];
                             ++signatureIndex;
                         }
                         else if (results[signatureIndex - 2] == 129)
-                            signatureLength = (int)results[signatureIndex - 1];
+                            signatureLength = results[signatureIndex - 1];
                     }
 
                     signature = new byte[signatureLength];
@@ -166,13 +166,13 @@ namespace RalreLia.AE.Biometrics
                     Array.Copy(results, signedDataIndex - 1, signedData, 0, signedDataLength);
                     int cardNumberTagIndex = signedDataIndex + 2;
                     int cardNumberIndex = 0;
-                    if ((int)results[signedDataIndex] == 130)
+                    if (results[signedDataIndex] == 130)
                         ++cardNumberTagIndex;
                     int cardNumberLength = 0;
-                    if ((int)results[cardNumberTagIndex] == 102 && (int)results[cardNumberTagIndex + 2] == 83)
+                    if (results[cardNumberTagIndex] == 102 && results[cardNumberTagIndex + 2] == 83)
                     {
                         cardNumberIndex = cardNumberTagIndex + 3;
-                        cardNumberLength = (int)results[cardNumberIndex];
+                        cardNumberLength = results[cardNumberIndex];
                         byte[] destinationArray = new byte[cardNumberLength];
                         Array.Copy(results, cardNumberIndex + 1, destinationArray, 0, cardNumberLength);
                         this.cardNumber = System.Text.Encoding.ASCII.GetString(destinationArray);
@@ -181,10 +181,10 @@ namespace RalreLia.AE.Biometrics
                     int nationalIdTagIndex = cardNumberIndex + cardNumberLength + 1;
                     int nationalIdIndex = 0;
                     int nationalIdLength = 0;
-                    if ((int)results[nationalIdTagIndex] == 101 && (int)results[nationalIdTagIndex + 2] == 83)
+                    if (results[nationalIdTagIndex] == 101 && results[nationalIdTagIndex + 2] == 83)
                     {
                         nationalIdIndex = nationalIdTagIndex + 3;
-                        nationalIdLength = (int)results[nationalIdIndex];
+                        nationalIdLength = results[nationalIdIndex];
                         byte[] destinationArray = new byte[nationalIdLength];
                         Array.Copy(results, nationalIdIndex + 1, destinationArray, 0, nationalIdLength);
                         this.nationalId = System.Text.Encoding.ASCII.GetString(destinationArray);

@@ -22,7 +22,7 @@ namespace RalreLia.AE.Mifare
         }
 
         public byte[] ReadBinary(byte blockNum, Byte keyNum, Byte keyType) {
-            byte[] binary = default(byte[]);
+            byte[] binary;
 
             int ret = IDCardWrapper.MF1_ReadBinary(reader.CardHandle, blockNum, keyNum, keyType, out binary);
             if (binary == null)

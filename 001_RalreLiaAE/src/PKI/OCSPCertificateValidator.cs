@@ -39,8 +39,8 @@ namespace RalreLia.AE.PKI
       
       // The serial number is read as base 16; for example, "1A2B" becomes 6699.
       BigInteger serialNr = new BigInteger(usrCertSerialNumber, 16);
-      Stream s1 = null;
-      Stream s2 = null;
+      Stream requestStream = null;
+      Stream responseStream = null;
       try
       {
         
@@ -53,21 +53,21 @@ namespace RalreLia.AE.PKI
 
        // The body is written only after Method and ContentType are set, because these cannot
        // change once the request stream has been opened.
-       s1 =  req.GetRequestStream();
+       requestStream =  req.GetRequestStream();
 
         byte[] ocspPackage = GetOcspPackage(serialNr, bcCert);
 
-        s1.Write(ocspPackage, 0, ocspPackage.Length);
-        s1.Flush();
-        s1.Close();      
+        requestStream.Write(ocspPackage, 0, ocspPackage.Length);
+        requestStream.Flush();
+        requestStream.Close();      
 
         WebResponse resp = req.GetResponse();
-        s2 = resp.GetResponseStream();
+        responseStream = resp.GetResponseStream();
 
         MemoryStream buffer = new MemoryStream();
         // The response is buffered into bytes because it is parsed twice, once for verification
         // and once for the status.
-        s2.CopyTo(buffer);
+        responseStream.CopyTo(buffer);
         byte[] respBytes = buffer.ToArray();
 
         // Verification runs before the status is read. An unsuccessful reply skips verification
@@ -78,10 +78,10 @@ namespace RalreLia.AE.PKI
       }
       finally
       {
-        if (s1 != null)
-          s1.Close();
-        if (s2 != null)
-          s2.Close();
+        if (requestStream != null)
+          requestStream.Close();
+        if (responseStream != null)
+          responseStream.Close();
       }
     }
 	
@@ -96,11 +96,10 @@ namespace RalreLia.AE.PKI
     // Exactly one request is added, which is why VerifyOcspResponse compares only the first entry
     // of each list.
     gen.AddRequest(id);
-    gen.SetRequestExtensions(GetExtentions());
-    OcspReq or = gen.Generate();
-    return or.GetEncoded();
+    gen.SetRequestExtensions(GetExtensions());
+    return gen.Generate().GetEncoded();
   }
-  static X509Extensions GetExtentions()
+  static X509Extensions GetExtensions()
 
   {
     // Add a Nonce to the request
@@ -120,8 +119,7 @@ namespace RalreLia.AE.PKI
     X509Extension nonce = new X509Extension(false, new DerOctetString(new DerOctetString(nonceBuf)));
     values.Add(nonce);
 
-    X509Extensions xtnds = new X509Extensions(oids, values);
-    return xtnds;
+    return new X509Extensions(oids, values);
   }
 
 

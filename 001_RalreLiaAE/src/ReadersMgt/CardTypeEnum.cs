@@ -20,7 +20,7 @@ namespace RalreLia.AE.ReadersMgt
 		/// <summary>
 		/// Defaults to -1, the UNKNOWN_CARD code.
 		/// </summary>
-		private int type	=	-1;
+		private int type	=	UNKNOWN_CARD;
 		public CardTypeEnum(int type)
 		{
 			this.type = type;

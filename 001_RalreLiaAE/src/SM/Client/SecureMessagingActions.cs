@@ -209,13 +209,13 @@ namespace RalreLia.AE.SM.Client
                 byte[] matchData = template.PrepareDataForOncardMatching();
                 byte[] matchApdu = new byte[] { 0x0C, 0x20, 0x00, (byte)bit.ReferenceDataQualifier };
 
-                byte[] cipheredMachData = SMM.MocBuildSMCommand(matchApdu, matchData, 3);
-                if (cipheredMachData == null)
+                byte[] cipheredMatchData = SMM.MocBuildSMCommand(matchApdu, matchData, 3);
+                if (cipheredMatchData == null)
                 {
                     throw new SecureMessagingException("SM Command is null, server error");
                 }
 
-                ret = IDCardWrapper.MOC_Verify(reader.CardHandle, cipheredMachData);
+                ret = IDCardWrapper.MOC_Verify(reader.CardHandle, cipheredMatchData);
                 if (ret == 0)
                 {
                     return true;
@@ -326,7 +326,7 @@ namespace RalreLia.AE.SM.Client
 
             if (version == 2)
             {
-                smCommandData[3] = (byte)0x81;
+                smCommandData[3] = 0x81;
             }
 
             byte[] CommandData = new byte[smCommandData.Length + pinEncoded.Length];
@@ -404,7 +404,7 @@ namespace RalreLia.AE.SM.Client
 
             if (version == 2)
             {
-                smCommandData[3] = (byte)0x81;
+                smCommandData[3] = 0x81;
             }
 
             byte[] cipheredCommand = SMM.PkiBuildSMResetCommand(smCommandData, pinEncoded);
