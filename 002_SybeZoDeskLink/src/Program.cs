@@ -140,7 +140,7 @@ namespace SybeZo.DeskLink
 
             try
             {
-                var idCardManager = new IdCardManger(includeFullData);
+                var idCardManager = new IdCardManager(includeFullData);
                 data = idCardManager.ReadCard();
             }
             catch (IdCardException)

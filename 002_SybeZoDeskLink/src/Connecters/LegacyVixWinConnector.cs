@@ -16,7 +16,7 @@ namespace SybeZo.DeskLink.Connecters
     {
         private string executablePath;
         private string dataPath;
-        private const string chracterSet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ@#$%^";
+        private const string characterSet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ@#$%^";
 
 
         public void Connect(JObject data, JObject settings)
@@ -38,7 +38,7 @@ namespace SybeZo.DeskLink.Connecters
                 throw new ConnectorInvalidClientIdException();
             }
 
-            string clientId = EncodeIdUsingLegacyChracterSet(legacyVixWinConnectorData.Id);
+            string clientId = EncodeIdUsingLegacyCharacterSet(legacyVixWinConnectorData.Id);
             string projectFolder = Path.Combine(dataPath, clientId);
             if(!Directory.Exists(projectFolder)) {
                 Directory.CreateDirectory(projectFolder);
@@ -89,7 +89,7 @@ namespace SybeZo.DeskLink.Connecters
         }
 
 
-        private string EncodeIdUsingLegacyChracterSet(long idValue)
+        private string EncodeIdUsingLegacyCharacterSet(long idValue)
         {
             string encodedValue = "";
             long index = idValue;
@@ -101,7 +101,7 @@ namespace SybeZo.DeskLink.Connecters
                     digit = index / unit;
                 }
                 index = index - (digit * unit);
-                encodedValue += chracterSet[(int)digit];
+                encodedValue += characterSet[(int)digit];
             }
 
             return encodedValue;

@@ -86,10 +86,10 @@ namespace SybeZo.DeskLink.Data
             Employer = smartcardData.EmploymentNameEnglish;
             string phone;
             smartcardData.MiscellaneousTextData.TryGetValue("ContactNo", out phone);
-            ContactNumber = phone ?? null;
+            ContactNumber = phone;
             string email;
             smartcardData.MiscellaneousTextData.TryGetValue("Email", out email);
-            Email = email ?? null;
+            Email = email;
             SetAddress();
             SetCountry();
             if (smartcardData.Photo != null && smartcardData.Photo.Length > 0) Photo = smartcardData.Photo.ToArray();
@@ -130,7 +130,7 @@ namespace SybeZo.DeskLink.Data
             {
                 try
                 {
-                    FirstName = FullName.Split(' ')[0] ?? string.Empty;
+                    FirstName = FullName.Split(' ')[0];
                 }
                 catch
                 {

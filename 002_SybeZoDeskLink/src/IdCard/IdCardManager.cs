@@ -9,11 +9,11 @@ namespace SybeZo.DeskLink
     /// Reads the inserted ID card through the card SDK. The photo, the largest part of the card,
     /// is read only when full data is asked for.
     /// </summary>
-    class IdCardManger
+    class IdCardManager
     {
         private readonly bool includeFullData;
 
-        public IdCardManger(bool includeFullData)
+        public IdCardManager(bool includeFullData)
         {
             this.includeFullData = includeFullData;
         }
