@@ -257,7 +257,9 @@ namespace RalreLiaSybeZo.Tests
 
         static void WaitForLaunch()
         {
-            for (int i = 0; i < 100 && !File.Exists("launched.txt"); i++)
+            // The tool's echo creates the file before it writes the line, so the wait lasts until
+            // the line is there.
+            for (int i = 0; i < 100 && !(File.Exists("launched.txt") && new FileInfo("launched.txt").Length > 0); i++)
             {
                 Thread.Sleep(50);
             }
@@ -302,7 +304,6 @@ namespace RalreLiaSybeZo.Tests
             else
             {
                 WaitForLaunch();
-                Thread.Sleep(100);
                 Assert.Contains(birthDate ?? "", File.ReadAllText(app == "ez_dent_i" ? "linkage.xml" : "launched.txt"));
             }
         }

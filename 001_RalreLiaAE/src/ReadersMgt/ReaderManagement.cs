@@ -1,6 +1,5 @@
 using RalreLia.AE.Exceptions;
 using System;
-using System.Text;
 
 namespace RalreLia.AE.ReadersMgt
 {
